@@ -456,7 +456,7 @@ namespace PlayerLib
         /// <returns></returns>
         public bool SetAudio(byte audioIndex)
         {
-            return true;
+            return fmplayerUC.SetAudio(audioIndex);
         }
         #endregion
 

@@ -194,7 +194,7 @@ namespace PlayerLib
 
         public void UpdateDuration()
         {
-            OnPropertyChanged("Duration");
+            OnPropertyChanged("SourceDuration");
         }
 
         public bool Mute
@@ -288,11 +288,11 @@ namespace PlayerLib
 
 
                         case PlayerLib.LoadState.Loaded:
-                            // The Duration notification is only raised when Loaded has
+                            // The SourceDuration notification is only raised when Loaded has
                             // subscribers.
                             if (Loaded != null)
                             {
-                                OnPropertyChanged("Duration");
+                                OnPropertyChanged("SourceDuration");
                                 Loaded();
                             }
                             break;
@@ -356,7 +356,7 @@ namespace PlayerLib
 
                         case ErrState.CannotRender:
                             Error("Player Error"); 
-                            Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_CANNOT_LOAD_SOURCE_FILTER player error", "Player");
+                            Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_CANNOT_RENDER player error", "Player");
                             break;
 
                         case ErrState.InvalidFileFormat:
