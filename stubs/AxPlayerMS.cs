@@ -99,7 +99,6 @@ namespace AxPlayerMSLib
                 return false;
             }
             m_Source = source;
-            m_Searching = false;
             m_PlayState = StatePause;
             m_CTime = time;
             m_LoadState = LoadLoaded;
