@@ -2,7 +2,7 @@
 // had here: a plain WinForms control with the members that PlayerLib.Player calls. It plays a
 // stand-in MediaSource on the clock and draws a dark picture with the position as text; it has no
 // decoder and no sound device. Its events are never raised inside the call that causes them: its
-// timer delivers them on its next tick, in order.
+// timer delivers them on its next tick, in order, or its Dispose delivers them.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -279,6 +279,11 @@ namespace AxPlayerMSLib
                 }
                 Invalidate();
             }
+            DeliverPending();
+        }
+
+        private void DeliverPending()
+        {
             List<Action> due = m_Pending;
             m_Pending = new List<Action>();
             foreach (Action report in due)
@@ -326,7 +331,12 @@ namespace AxPlayerMSLib
         protected override void Dispose(bool disposing)
         {
             if (disposing)
+            {
+                // The timer won't tick again: what was reported before the control goes (the
+                // Closed state of a Close just before, say) is delivered now.
                 m_Timer.Dispose();
+                DeliverPending();
+            }
             base.Dispose(disposing);
         }
     }

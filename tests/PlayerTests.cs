@@ -73,6 +73,14 @@ namespace PlayerLib.Tests
             player.Error += text => error = text;
             Assert.False(player.Open(Source(0)));
             Assert.True(Until(() => error != null));
+
+            // With no Error subscriber, the error is only traced and what follows it still arrives.
+            Player unheard = new Player(new TraceSwitch("Player", "tests"));
+            bool loaded = false;
+            unheard.Loaded += () => loaded = true;
+            Assert.False(unheard.Open(Source(0)));
+            Assert.True(unheard.Open(Source(10 * Second)));
+            Assert.True(Until(() => loaded));
         }
 
         [Fact]
@@ -177,6 +185,9 @@ namespace PlayerLib.Tests
             player.Close();
             Assert.True(Until(() => closed));
             Assert.False(player.Controls.Contains(player.player));
+            player.Dispose();
+            Assert.True(player.IsDisposed);
+            Assert.True(player.player.IsDisposed);
 
             player = Opened(Source(10 * Second));
             closed = false;
@@ -187,6 +198,8 @@ namespace PlayerLib.Tests
             Assert.True(Until(() => closed));
             Assert.Equal(Units(3 * Second), player.CurrentTime);
             Assert.False(player.Controls.Contains(player.player));
+            Assert.True(player.IsDisposed);
+            Assert.True(player.player.IsDisposed);
         }
 
         [Fact]

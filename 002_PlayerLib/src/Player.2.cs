@@ -57,13 +57,16 @@ namespace PlayerLib
         }
 
         /// <summary>
-        /// With a seek in flight, closing is deferred, and CheckNextSeek closes the player when
-        /// that seek completes.
+        /// Closes the player and releases the control. With a seek in flight, both are deferred,
+        /// and CheckNextSeek does them when that seek completes.
         /// </summary>
         public void Dispose()
         {            
             if (m_CanSeek == 1)
+            {
                 Close();
+                base.Dispose();
+            }
             else
             {
                 Trace.WriteLineIf(ATraceSwitch.TraceInfo, "Set mustClose to player", "Player");

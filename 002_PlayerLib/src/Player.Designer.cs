@@ -10,6 +10,9 @@ namespace PlayerLib
             {
                 components.Dispose();
             }
+            // The native player is released here too, since Close removes it from Controls.
+            if (disposing)
+                fmplayerUC.Dispose();
             base.Dispose(disposing);
         }
 

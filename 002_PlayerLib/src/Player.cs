@@ -321,7 +321,8 @@ namespace PlayerLib
                             break;
 
                         case ErrState.Abort:
-                            Error("Player Error");
+                            if (Error != null)
+                                Error("Player Error");
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_ABORT player error", "Player");
                             break;
 
@@ -330,42 +331,50 @@ namespace PlayerLib
                             break;
 
                         case ErrState.Fail:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_FAIL player error", "Player");
                             break;
 
                         case ErrState.InvalidFileName:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_INVALID_FILE_NAME player error", "Player");
                             break;
 
                         case ErrState.OutOfMemory:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_OUTOFMEMORY player error", "Player");
                             break;
 
                         case ErrState.CannotConnect:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_CANNOT_CONNECT player error", "Player");
                             break;
 
                         case ErrState.CannotLoadSourceFilter:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_CANNOT_LOAD_SOURCE_FILTER player error", "Player");
                             break;
 
                         case ErrState.CannotRender:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_CANNOT_RENDER player error", "Player");
                             break;
 
                         case ErrState.InvalidFileFormat:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_INVALID_FILE_FORMAT player error", "Player");
                             break;
 
                         case ErrState.NotFound:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_NOT_FOUND player error", "Player");
                             break;
 
@@ -373,17 +382,20 @@ namespace PlayerLib
                             break;
 
                         case ErrState.UnknownFileType:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_UNKNOWN_FILE_TYPE player error", "Player");
                             break;
 
                         case ErrState.UnsupportedStream:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_UNSUPPORTED_STREAM player error", "Player");
                             break;
 
                         case ErrState.InvalidArgument:
-                            Error("Player Error"); 
+                            if (Error != null)
+                                Error("Player Error"); 
                             Trace.WriteLineIf(ATraceSwitch.TraceWarning, "ES_INVALID_ARGUMENT player error", "Player");
                             break;
 
@@ -474,8 +486,8 @@ namespace PlayerLib
 
         /// <summary>
         /// Runs when a seek or step completes or fails. The order matters: a Close deferred by
-        /// Dispose comes first, then the seek lock is released, then a queued seek, then pending
-        /// steps, then resumed playback.
+        /// Dispose comes first and disposes the control, then the seek lock is released, then a
+        /// queued seek, then pending steps, then resumed playback.
         /// </summary>
         void CheckNextSeek()
         {
@@ -486,6 +498,7 @@ namespace PlayerLib
             {
                 _actionAfterSeek = ActionAfterSeek.None;
                 Close();
+                base.Dispose();
                 return;
             }
             
