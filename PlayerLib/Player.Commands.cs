@@ -187,7 +187,7 @@ namespace PlayerLib
         public void Pause()
         {
             Trace.WriteLineIf(ATraceSwitch.TraceInfo, "Pause "+ fmplayerUC.LoadState, "Player");
-            if (fmplayerUC.LoadState == 2) //loaded
+            if (fmplayerUC.LoadState == (int)LoadState.Loaded)
             {
                 if (IsSearching == true)
                     SceneSearchStop();
@@ -272,7 +272,7 @@ namespace PlayerLib
             {
                 m_CanSeek = 0;
 
-                if (fmplayerUC.LoadState == 2) //Loaded
+                if (fmplayerUC.LoadState == (int)LoadState.Loaded)
                 {
                     Int64 timeFixed;
                     playState = play;
@@ -334,7 +334,7 @@ namespace PlayerLib
             else
             {
                 Trace.WriteLineIf(ATraceSwitch.TraceInfo, "SeekTo m_CanSeek!=1", "Player");
-                if (fmplayerUC.LoadState == 2) //Loaded
+                if (fmplayerUC.LoadState == (int)LoadState.Loaded)
                 {
                     // Busy: only the latest target and play state are kept, and CheckNextSeek
                     // issues them later. The cached time jumps to the target, so bindings and
