@@ -243,13 +243,13 @@ namespace PlayerLib
             SeekTo(time.Ticks / 10);
         }
 
-        private void SeekTo(Int64 timeNano100)
+        private void SeekTo(Int64 time)
         {
             // Playback continues after the seek only if the player is playing now.
             PlayState playAfter = PlayState.Pause;
             if (fmplayerUC.PlayState == (Int32)PlayState.Play)
                 playAfter = PlayState.Play;
-            SeekTo(timeNano100, playAfter);
+            SeekTo(time, playAfter);
         }
 
         private void SeekTo(Int64 time, PlayState play, Boolean exact = false)
