@@ -97,7 +97,7 @@ namespace PlayerLib
                 // Zero when nothing is open. A zero Duration gives a non-finite double, not an
                 // exception.
                 if (Source != null)
-                    return 100.0 * ((double)m_CurrentTime) / (double)Source.Duration;
+                    return 100.0 * m_CurrentTime / Source.Duration;
                 else return 0.0;
             }
             set
@@ -106,7 +106,7 @@ namespace PlayerLib
                 // Needs Source, so it only works after Open. 50 on a Duration of 10,000,000 seeks
                 // to 5,000,000. Negative values clamp to 0 here, and values above 100 are clamped
                 // later in SeekTo.
-                SeekTo(Math.Max((long)(value / 100.0 * (double)(Source.Duration)) , 0));               
+                SeekTo(Math.Max((long)(value / 100.0 * Source.Duration) , 0));               
             }
         }
 
@@ -508,8 +508,6 @@ namespace PlayerLib
 
             if (m_SeekTime != -1)
             {
-                // Copied because an issued SeekTo resets m_SeekTime to -1.
-                Int64 m_SeekTimeT = m_SeekTime;                
                 // With steps still pending and no CurrentTimeChange subscribers, the next position
                 // event is flagged to raise MustSetSliderBinding.
                 if (CurrentTimeChange == null)
@@ -524,7 +522,7 @@ namespace PlayerLib
                 }
                 // Issued with the play state saved when the seek was queued, and not exact, so
                 // SeekTo clamps it.
-                SeekTo(m_SeekTimeT, playState, false);
+                SeekTo(m_SeekTime, playState, false);
                 return;
             }
 
