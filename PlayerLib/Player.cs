@@ -38,8 +38,6 @@ namespace PlayerLib
         TraceSwitch ATraceSwitch;
         #endregion
 
-        String mes = ""; 
-
         public AxPlayerMSLib.AxPlayerMS player
         {
             get { return fmplayerUC; }
